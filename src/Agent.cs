@@ -20,6 +20,11 @@ namespace Fennevio.AppProtect
 
         public event EventHandler<HookEvent> Hook;
 
+        private Agent()
+        {
+            pointer = FennevioAgentInstance();
+        }
+
         public Agent(NameValueCollection config)
         {
             nint cfg = LibAgent.new_config();
@@ -55,6 +60,16 @@ namespace Fennevio.AppProtect
         }
 
         public bool Enabled { get { return LibAgent.is_enabled(pointer); } }
+
+        public bool ReportPlugin(string name, string hooks, string status, string version)
+        {
+            return LibAgent.report_plugin(pointer, name, hooks, status, version);
+        }
+
+        public bool IsPluginEnabled(string plugin)
+        {
+            return LibAgent.is_plugin_enabled(pointer, plugin);
+        }
 
         static ThreadLocal<Transaction> currentTransaction = new ThreadLocal<Transaction>();
         static Transaction CurrentTransaction 

@@ -1,0 +1,45 @@
+using System;
+
+namespace Fennevio.AppProtect
+{
+    public class Transaction
+    {
+        internal nint pointer;
+        private Agent agent;
+
+        internal Transaction(Agent agent, nint pointer)
+        {
+            this.agent = agent;
+            this.pointer = pointer;
+        }
+
+        public bool Finished { get; internal set; }
+
+        public string Uuid { get { return LibAgent.transaction_uuid(pointer); } }
+
+        public IDisposable Timer(string name, string kind)
+        {
+            return new TransactionTimer(this, kind, name);
+        }
+
+        class TransactionTimer : IDisposable
+        {
+            private Transaction transaction;
+            private nint timer;
+
+            public TransactionTimer(Transaction transaction, string kind, string name)
+            {
+                this.transaction = transaction;
+                timer = LibAgent.new_timer(transaction.pointer, kind, name);
+                LibAgent.start_timer(timer);
+            }
+
+            public void Dispose()
+            {
+                LibAgent.stop_timer(timer);
+                LibAgent.finish_timer(timer, transaction.pointer);
+                timer = IntPtr.Zero;
+            }
+        }
+    }
+}
