@@ -17,6 +17,25 @@ namespace Fennevio.AppProtect
 
         public string Uuid { get { return LibAgent.transaction_uuid(pointer); } }
 
+        public Table CreateMap(int size)
+        {
+            return new Table(LibAgent.create_map(pointer, (nuint)size));
+        }
+
+        public Table CreateArray(int size)
+        {
+            return new Table(LibAgent.create_array(pointer, (nuint)size));
+        }
+
+        public Table RunHook(string plugin, string hook, Table meta)
+        {
+            agent.InvokeHookEvent(new HookEvent(this, plugin, hook, meta));
+            nint result = LibAgent.run_hook(pointer, plugin, hook, meta.pointer);
+            if (result == IntPtr.Zero)
+                return null;
+            return new Table(result);
+        }
+
         public IDisposable Timer(string name, string kind)
         {
             return new TransactionTimer(this, kind, name);
