@@ -405,6 +405,7 @@ static struct value *findi(struct table *table, int index, int create)
 
 static void store(struct value *value, int type, int boolean, double number, const void *string, size_t length, const struct table *table)
 {
+    struct table *copy = type == TYPE_TABLE ? copy_table(table) : NULL;
     clear_value(value);
     value->type = type;
     value->boolean = boolean;
@@ -416,8 +417,7 @@ static void store(struct value *value, int type, int boolean, double number, con
         value->string[length] = '\0';
         value->length = length;
     }
-    if (type == TYPE_TABLE)
-        value->table = copy_table(table);
+    value->table = copy;
 }
 
 void libagent_set_nil(struct table *table, const char *key)
