@@ -57,7 +57,6 @@ namespace Fennevio.AppProtect
             {
                 LibAgent.stop_timer(timer);
                 LibAgent.finish_timer(timer, transaction.pointer);
-                timer = IntPtr.Zero;
             }
         }
     }
