@@ -71,14 +71,12 @@ namespace Fennevio.AppProtect
             return LibAgent.is_plugin_enabled(pointer, plugin);
         }
 
-        static ThreadLocal<Transaction> currentTransaction = new ThreadLocal<Transaction>();
+        static AsyncLocal<Transaction> currentTransaction = new AsyncLocal<Transaction>();
         static Transaction CurrentTransaction 
         {
             get
             {
-                if (currentTransaction.IsValueCreated)
-                    return currentTransaction.Value;
-                return null;
+                return currentTransaction.Value;
             }       
         }
         public static void EnterPlugin(string plugin, Action<Transaction> callback)

@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -61,6 +62,29 @@ namespace Fennevio.AppProtect.Tests
             });
             Assert.True(awaited);
             agent.FinishTransaction(transaction);
+        }
+
+        [Fact]
+        public void TransactionFollowsAsyncFlowAcrossThreads()
+        {
+            var agent = Agent.Instance;
+            Transaction started = null, afterAwait = null, afterReturn = null;
+            async Task Handle()
+            {
+                started = agent.StartTransaction();
+                await Task.Delay(10);
+                afterAwait = Agent.EnterPlugin<Transaction>("test", null, t => t);
+                agent.FinishTransaction(started);
+            }
+            var thread = new Thread(() =>
+            {
+                Handle().Wait();
+                afterReturn = Agent.EnterPlugin<Transaction>("test", null, t => t);
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Same(started, afterAwait);
+            Assert.Null(afterReturn);
         }
 
         [Fact]
