@@ -153,7 +153,7 @@ namespace Fennevio.AppProtect.Native
         /// <param name="array_size"></param>
         /// <returns></returns>
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr libagent_create_array(IntPtr @transaction, UIntPtr array_size);
+        public static extern IntPtr libagent_create_array(IntPtr transaction, UIntPtr array_size);
 
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Fennevio.AppProtect.Native
         /// <param name="map_size"></param>
         /// <returns></returns>
         [DllImport(lib, CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr libagent_create_map(IntPtr @transaction, UIntPtr map_size);
+        public static extern IntPtr libagent_create_map(IntPtr transaction, UIntPtr map_size);
 
 
         /// <summary>
