@@ -6,8 +6,7 @@ namespace Fennevio.AppProtect
     {
         public static string GetStack()
         {
-            var t = new StackTrace(true);
-            return t.ToString();
+            return new StackTrace(true).ToString();
         }
     }
 }
